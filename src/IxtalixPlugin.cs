@@ -18,7 +18,7 @@ namespace Ixtalix
         public const string PluginVersion = "1.0.7";
 
         /// <summary>
-        /// UnpatchSelf in OnDestroy removes only the patches made under this ID.
+        /// UnpatchAll(PluginGUID) in OnDestroy removes only the patches made under this ID.
         /// </summary>
         private readonly Harmony harmony = new Harmony(PluginGUID);
         public static IxtalixPlugin Instance;
@@ -244,7 +244,7 @@ namespace Ixtalix
 
         private void OnDestroy()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(PluginGUID);
         }
 
         /// <summary>
