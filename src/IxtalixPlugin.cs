@@ -856,6 +856,12 @@ namespace Ixtalix
                 // running total exceeds what the player has. Example: 25 stamina at 5 per plant
                 // leaves five cells valid and the sixth invalid.
                 float stamina = __instance.GetStamina();
+                // The cost test starts each frame from the main piece's own cost, in req's item.
+                if (req != null)
+                {
+                    fakeResourcePiece.m_resources[0].m_resItem = req.m_resItem;
+                    fakeResourcePiece.m_resources[0].m_amount = req.m_amount;
+                }
                 ItemDrop.ItemData rightItem = GetRightItemMethod.Invoke(__instance, null) as ItemDrop.ItemData;
                 if (rightItem == null)
                 {

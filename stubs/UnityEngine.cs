@@ -226,7 +226,7 @@ namespace UnityEngine
     {
         internal bool destroyed;
 
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
 
         /// <summary>
         /// A destroyed Object equals null, as in Unity.
@@ -324,6 +324,15 @@ namespace UnityEngine
 
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+
+        /// <summary>
+        /// A component's name is its GameObject's.
+        /// </summary>
+        public override string name
+        {
+            get => gameObject.name;
+            set => gameObject.name = value;
+        }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -507,7 +516,6 @@ namespace UnityEngine
         {
             Component component = (Component)Activator.CreateInstance(type);
             component.gameObject = this;
-            component.name = name;
             components.Add(component);
             if (transform != null && activeInHierarchy)
             {

@@ -41,6 +41,10 @@ public abstract class HostTest : IDisposable
             }
         }
         restore.ForEach(undo => undo());
+        foreach (KeyCode key in Enum.GetValues<KeyCode>())
+        {
+            Input.SetKey(key, false);
+        }
         Player.m_localPlayer = null;
         Log.GetStringBuilder().Clear();
     }
@@ -87,5 +91,60 @@ public abstract class HostTest : IDisposable
         return go;
     }
 
-    protected static void Run(float seconds) => PlayerLoop.RunSeconds(seconds);
+    /// <summary>
+    /// A component on an inactive object: it wakes when the test activates the object, after the
+    /// test has set its fields.
+    /// </summary>
+    protected static T Asleep<T>(Vector3 position = default) where T : Component
+    {
+        GameObject go = Add(typeof(T).Name, position);
+        go.SetActive(false);
+        return go.AddComponent<T>();
+    }
+
+    /// <summary>
+    /// An item prefab whose drops are copies of it.
+    /// </summary>
+    protected ItemDrop ItemPrefab(string name, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
+    {
+        ItemDrop drop = Prefab(name, typeof(ItemDrop)).GetComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = name;
+        drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+        drop.m_itemData.m_shared.m_itemType = type;
+        drop.m_itemData.m_dropPrefab = drop.gameObject;
+        return drop;
+    }
+
+    protected static ItemDrop.ItemData Stack(ItemDrop prefab, int amount)
+    {
+        ItemDrop.ItemData item = prefab.m_itemData.Clone();
+        item.m_stack = amount;
+        return item;
+    }
+
+    protected static Container Chest(Vector3 position, ItemDrop.ItemData contents = null, long creator = 1)
+    {
+        GameObject go = Add("piece_chest_wood", position, typeof(Collider), typeof(Container), typeof(Piece));
+        go.layer = LayerMask.NameToLayer("piece");
+        go.GetComponent<Piece>().SetCreator(creator, "");
+        if (contents != null)
+        {
+            go.GetComponent<Container>().GetInventory().AddItem(contents);
+        }
+        return go.GetComponent<Container>();
+    }
+
+    protected static object Call(object target, string method, params object[] args)
+    {
+        return target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, args);
+    }
+
+    protected static void Press(KeyCode key)
+    {
+        Input.SetKey(key, true);
+        PlayerLoop.RunFrame();
+        Input.SetKey(key, false);
+    }
+
+    protected static void Run(float seconds, float deltaTime = 1f / 60f) => PlayerLoop.RunSeconds(seconds, deltaTime);
 }
