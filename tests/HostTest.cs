@@ -40,6 +40,7 @@ public abstract class HostTest : IDisposable
                 UnityEngine.Object.Destroy(root);
             }
         }
+        restore.Reverse();
         restore.ForEach(undo => undo());
         foreach (KeyCode key in Enum.GetValues<KeyCode>())
         {
