@@ -97,7 +97,7 @@ public class Player : Humanoid
     private int m_placeRotation;
     private CraftingStation m_currentStation;
 
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild }
 
     public long GetPlayerID() => m_playerID;
     public Inventory GetInventory() => m_inventory;
@@ -304,7 +304,7 @@ public class StatusEffect : ScriptableObject
 
 public class Skills
 {
-    public enum SkillType { None, Farming }
+    public enum SkillType { Farming }
 }
 
 public class ItemDrop : MonoBehaviour
@@ -334,7 +334,7 @@ public class ItemDrop : MonoBehaviour
 
         public ItemData Clone() => (ItemData)MemberwiseClone();
 
-        public enum ItemType { None, Material, Consumable, Tool }
+        public enum ItemType { Material, Consumable }
 
         [Serializable]
         public class SharedData
@@ -619,10 +619,10 @@ public class GuidePoint : MonoBehaviour
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { Center }
 }
 
-public enum PlayerStatType { Builds, Deaths }
+public enum PlayerStatType { Builds }
 
 namespace Splatform
 {

@@ -238,7 +238,6 @@ public class Ship : MonoBehaviour
 [Serializable]
 public class EnvSetup
 {
-    public string m_name = "";
     public float m_fogDensity = 0.01f;
 }
 
@@ -277,7 +276,7 @@ public class Heightmap : MonoBehaviour
     public Biome m_biome = Biome.Meadows;
     private readonly List<(Vector3 centre, float halfWidth)> m_cultivated = new List<(Vector3, float)>();
 
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { None = 0, Meadows = 1, AshLands = 32, Mistlands = 512 }
 
     public static Heightmap FindHeightmap(Vector3 point)
     {
@@ -408,7 +407,7 @@ public class Minimap : MonoBehaviour
     public static Minimap instance;
     public List<PinData> m_pins = new List<PinData>();
 
-    public enum PinType { Icon0, Death, Bed, Boss }
+    public enum PinType { Boss }
 
     public class PinData
     {
@@ -626,8 +625,6 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleEventArgs
     {
-        public string[] Args;
-        public Terminal Context;
     }
 
     /// <summary>
@@ -635,14 +632,10 @@ public class Terminal : MonoBehaviour
     /// </summary>
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         private readonly ConsoleEvent action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             this.action = action;
             commands[command.ToLower()] = this;
         }
@@ -668,7 +661,7 @@ public class Terminal : MonoBehaviour
         string[] words = text.TrimStart('/').Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (text.StartsWith("/") && words.Length > 0 && commands.TryGetValue(words[0].ToLower(), out ConsoleCommand command))
         {
-            command.RunAction(new ConsoleEventArgs { Args = words, Context = this });
+            command.RunAction(new ConsoleEventArgs());
         }
     }
 }

@@ -6,13 +6,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using UnityEngine.SceneManagement;
-
 namespace UnityEngine
 {
-    public enum KeyCode { None, E, H, Keypad0, LeftShift, Mouse0 }
+    public enum KeyCode { None, E, H, Keypad0, Mouse0 }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public struct Vector2
     {
@@ -54,9 +52,7 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
 
         /// <summary>
         /// Approximate, as Unity's: equal when the difference is shorter than about 1e-5.
@@ -290,10 +286,6 @@ namespace UnityEngine
             {
                 component.gameObject.RemoveComponent(component);
             }
-            else if (!(obj is null))
-            {
-                obj.destroyed = true;
-            }
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -372,11 +364,7 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value);
-        }
+        public Transform parent => parentTransform;
 
         public Vector3 position
         {
