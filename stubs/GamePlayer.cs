@@ -91,7 +91,7 @@ public class Player : Humanoid
     private readonly long m_playerID = ++s_lastPlayerID;
     private readonly Inventory m_inventory = new Inventory("Inventory", 8, 4);
     private readonly int m_interactMask = LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid", "Default_small", "vehicle");
-    private readonly bool m_noPlacementCost = false;
+    private bool m_noPlacementCost;
     private GameObject m_placementGhost;
     private PieceTable m_buildPieces;
     private int m_placeRotation;
