@@ -414,8 +414,6 @@ public class Minimap : MonoBehaviour
         public string m_name;
         public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
     }
 
     private void Awake()
@@ -425,7 +423,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked };
+        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos };
         m_pins.Add(pin);
         return pin;
     }
