@@ -385,30 +385,30 @@ public class Inventory
     }
 
     /// <summary>
-    /// Tops up stacks of the same item first, then takes a free slot; false, with nothing added,
-    /// when it doesn't fit.
+    /// Tops up stacks of the same item first, then fills free slots with at most a full stack each.
+    /// What doesn't fit stays in the item's stack; true only when all of it went in.
     /// </summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
-        List<ItemDrop.ItemData> stacks = m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality).ToList();
-        int room = stacks.Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
-        Vector2i? slot = FindEmptySlot();
-        if (room < item.m_stack && slot == null)
-        {
-            return false;
-        }
-        foreach (ItemDrop.ItemData stack in stacks)
+        foreach (ItemDrop.ItemData stack in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality))
         {
             int moved = Math.Min(item.m_stack, stack.m_shared.m_maxStackSize - stack.m_stack);
             stack.m_stack += moved;
             item.m_stack -= moved;
         }
-        if (item.m_stack > 0)
+        while (item.m_stack > 0 && FindEmptySlot() is Vector2i slot)
         {
-            item.m_gridPos = slot.Value;
-            m_inventory.Add(item);
+            ItemDrop.ItemData part = item.m_stack > item.m_shared.m_maxStackSize ? item.Clone() : item;
+            part.m_stack = Math.Min(item.m_stack, item.m_shared.m_maxStackSize);
+            part.m_gridPos = slot;
+            m_inventory.Add(part);
+            if (part == item)
+            {
+                return true;
+            }
+            item.m_stack -= part.m_stack;
         }
-        return true;
+        return item.m_stack == 0;
     }
 
     private Vector2i? FindEmptySlot()

@@ -164,7 +164,7 @@ public class ContainerTests : HostTest
 
         Press(KeyCode.Keypad0);
         Assert.Equal("Deposited 9 item(s) into 2 chest(s).", player.m_lastMessage);
-        Assert.Equal((5, 6), (near.CountItems("Stone"), far.CountItems("Wood")));
+        Assert.Equal((10, 5, 4), (near.CountItems("Wood"), near.CountItems("Stone"), far.CountItems("Wood")));
         Assert.Equal((3, 0, 2, 1, 1, 1), (own.CountItems("Wood"), own.CountItems("Stone"), own.CountItems("Raspberry"), own.CountItems("AxeBronze"), own.CountItems("Flint"), own.CountItems("Resin")));
         Press(KeyCode.Keypad0);
         Assert.Equal("No matching items to deposit.", player.m_lastMessage);
