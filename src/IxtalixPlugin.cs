@@ -668,7 +668,7 @@ namespace Ixtalix
                 // Puts the saved rotation back in case vanilla changed it while placing.
                 if (HotkeyPressed && savedRotation.HasValue)
                 {
-                    (___m_placeRotation) = savedRotation.Value;
+                    ___m_placeRotation = savedRotation.Value;
                 }
             }
 
@@ -681,7 +681,7 @@ namespace Ixtalix
                 placeSuccessful = false;
                 if (HotkeyPressed && savedRotation.HasValue)
                 {
-                    (___m_placeRotation) = savedRotation.Value;
+                    ___m_placeRotation = savedRotation.Value;
                 }
             }
 
@@ -808,7 +808,7 @@ namespace Ixtalix
             {
                 if (HotkeyPressed && savedRotation.HasValue)
                 {
-                    (___m_placeRotation) = savedRotation.Value;
+                    ___m_placeRotation = savedRotation.Value;
                 }
                 DestroyGhosts();
             }
